@@ -6,7 +6,6 @@ using Google.Apis.Authentication.OAuth2;
 using Google.Apis.Authentication.OAuth2.DotNetOpenAuth;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
-using Google.Apis.Discovery;
 using Google.Apis.Util;
 using DotNetOpenAuth.OAuth2;
 using System.Linq;
@@ -436,9 +435,8 @@ namespace GoogleAgendaInterface
                     }
                     else if (NextPage())
                     {
-                        // After moving to the next page, Index is reset but ActualEvent is not
-                        // reassigned to the first item of that page.
                         Index = 1;
+                        ActualEvent = eventList.Items[Index - 1];
                     }
                 }
                 return Index;
@@ -464,8 +462,9 @@ namespace GoogleAgendaInterface
                 else if (BeforePage())
                 {
                      // After stepping back a page, Index points at the 50th slot, the last on a
-                     // full page, but ActualEvent is not reassigned.
+                     // full page.
                      Index = 50;
+                     ActualEvent = eventList.Items[Index - 1];
                 }
                 else
                 {
@@ -522,8 +521,7 @@ namespace GoogleAgendaInterface
             {
 
 
-                // Index and page are derived by the same arithmetic as above, but the item is read
-                // at Index rather than Index - 1.
+                // Index and page are derived by the same arithmetic as above.
                 Index = (short)Go;
                 while (Index > 50)
                 {
@@ -546,7 +544,7 @@ namespace GoogleAgendaInterface
                     Newserq.PageToken = pages[page];
                 }
                 eventList = Newserq.Fetch();
-                ActualEvent = eventList.Items[Index];
+                ActualEvent = eventList.Items[Index - 1];
                 return false;
             }
             else
@@ -582,21 +580,21 @@ namespace GoogleAgendaInterface
             Newserq.TimeMin = DateMin;
             Newserq.TimeMax = DateMax;
 
-            // nb is reset from the page held before this new fetch, not from the full list total
-            // that EventList computes.
-            nb = (short)eventList.Items.Count();
             page = 1;
             Index = 1;
             eventList = Newserq.Fetch();
-            // The loop tests ActualEvent and then steps with NextEvent, so the first comparison
-            // uses whichever event was selected before the call.
-            for (int i = 1; i <= eventList.Items.Count() - 1; i++)
+            // nb is reset from the page just fetched, not from the full list total that EventList
+            // computes.
+            nb = (short)eventList.Items.Count();
+            // Every event of the page is compared, from the first; the one found stays selected.
+            for (int i = 1; i <= nb; i++)
             {
+                Index = (short)i;
+                ActualEvent = eventList.Items[i - 1];
                 if (ActualEvent.Id.Equals(TheId))
                 {
                     return true;
                 }
-                NextEvent();
             }
 
             return false;
@@ -608,6 +606,37 @@ namespace GoogleAgendaInterface
         {
             Interface ccc =  new Interface();
             ccc.ShowDialog();
+        }
+
+
+
+        /* 
+         * Description: Permet de se connecter à Google Agenda
+         * 
+         * Parametre :
+         * String calId : Identifiant du calendrier
+         * String email, String password : Compte Google saisi dans la fenetre de connexion
+         * String clientId, String clientSecret : Identifiants de l'application
+         * String dateMin, String dateMax : Dates de la liste des evenements, formatées comme StartTime
+         * 
+         * Retour : true si la connexion a été approuvée
+         * 
+         */
+        public bool Connect(String calId, String email, String clientId, String clientSecret, String password, String dateMin, String dateMax)
+        {
+            CalId = calId;
+            Email = email;
+            ClientID = clientId;
+            ClientSecret = clientSecret;
+            Password = password;
+            DateMin = dateMin;
+            DateMax = dateMax;
+
+            var provider = new NativeApplicationClient { ClientIdentifier = ClientID, ClientSecret = ClientSecret };
+            var auth = new OAuth2Authenticator<NativeApplicationClient>(provider, GetAuthorization);
+            service = new CalendarService(auth);
+            auth.LoadAccessToken();    // Affiche la fenetre de connexion
+            return Connected;
         }
 
     }

@@ -55,6 +55,7 @@ namespace PrivoMex
                 Client_ID = "YOUR_CLIENT_ID";
                 Client_Secret = "YOUR_CLIENT_SECRET";
             }
+            urlWb = Environment.GetEnvironmentVariable("PRIVOMEX_URL") ?? urlWb;
             response = Connect(username, password, Client_ID, Client_Secret);
             // Connect has already shown the error text; a null response here means no token was
             // obtained.
@@ -334,14 +335,13 @@ namespace PrivoMex
             document.status = num3;
             if (flag)
             {
-                // This Invoice is never assigned to document.invoice, so the invoice fields are
-                // not part of the serialized body.
                 Invoice invoice = new Invoice();
                 invoice.date = invoiceDate;
                 invoice.due_date = dueDate;
                 invoice.payment_status = 0;
                 invoice.amount = montant;
                 invoice.third_name = nom;
+                document.invoice = invoice;
             }
             else
             {
