@@ -157,8 +157,8 @@ namespace PrivoMexApi
         {
             Session session = sessions[token];
             int company = session.company_id;
-            Match match = Regex.Match(route, @"^(\w+) /(auth/company|documents)/(\d+)$");
-            int id = match.Success ? int.Parse(match.Groups[3].Value) : 0;
+            int id;
+            int.TryParse(route.Substring(route.LastIndexOf('/') + 1), out id);
             CompanyDocument found = Documents.FirstOrDefault(d => d.id == id && d.company_id == company);
             if (route == "GET /companies")
             {
@@ -211,25 +211,22 @@ namespace PrivoMexApi
                 Documents.Add(document);
                 return new { data = document };
             }
-            if (match.Success && match.Groups[1].Value == "POST" && match.Groups[2].Value == "auth/company" && seed.companies.Any(c => c.id == id))
+            if (route == "POST /auth/company/" + id && seed.companies.Any(c => c.id == id))
             {
                 session.company_id = id;
                 return new { message = "Company selected." };
             }
-            if (match.Success && match.Groups[2].Value == "documents" && found != null)
+            if (route == "GET /documents/" + id && found != null)
             {
-                if (match.Groups[1].Value == "PUT")
-                {
-                    var document = json.Deserialize<CompanyDocument>(Encoding.UTF8.GetString(body));
-                    document.id = id;
-                    document.company_id = company;
-                    Documents[Documents.IndexOf(found)] = document;
-                    return new { data = document };
-                }
-                if (match.Groups[1].Value == "GET")
-                {
-                    return new { data = found };
-                }
+                return new { data = found };
+            }
+            if (route == "PUT /documents/" + id && found != null)
+            {
+                var document = json.Deserialize<CompanyDocument>(Encoding.UTF8.GetString(body));
+                document.id = id;
+                document.company_id = company;
+                Documents[Documents.IndexOf(found)] = document;
+                return new { data = document };
             }
             status = 404;
             return new { message = "Not found." };
