@@ -81,6 +81,9 @@ namespace Tests
             Assert.Equal("Office", agenda.GetLocation());
             Assert.Equal("2026-12-15T10%3a00%3a00", agenda.GetStart());
             Assert.Equal("2026-12-15T12%3a00%3a00", agenda.GetEnd());
+            Assert.True(agenda.UpdateEvent(id, null, null, null, null, null));
+            Assert.Equal("2026-12-15T10%3a00%3a00", agenda.GetStart());
+            Assert.Equal("2026-12-15T12%3a00%3a00", agenda.GetEnd());
         }
 
         [Fact]
@@ -107,6 +110,30 @@ namespace Tests
             agenda.DeleteActualEvent();
             Assert.Equal("Third", agenda.GetSummary());
             Assert.Equal(2, agenda.NbEvent());
+            // With the last one deleted, nothing is selected until the caller steps back.
+            agenda.DeleteActualEvent();
+            Assert.Equal("", agenda.GetSummary());
+            Assert.Equal(1, agenda.BeforeEvent());
+            Assert.Equal("First", agenda.GetSummary());
+            agenda.DeleteActualEvent();
+            Assert.Equal(0, agenda.NbEvent());
+            Assert.False(agenda.GoTo(0));
+        }
+
+        [Fact]
+        public void DeletingTheLastEventAloneOnItsPageLeavesTheStepBackToIt()
+        {
+            Connect();
+            for (int n = 1; n <= 51; n++)
+            {
+                Create(14, "E" + n.ToString("00"));
+            }
+            agenda.EventList();
+            agenda.GoTo(51);
+            agenda.DeleteActualEvent();
+            Assert.Equal("", agenda.GetSummary());
+            Assert.Equal(50, agenda.BeforeEvent());
+            Assert.Equal("E50", agenda.GetSummary());
         }
 
         [Fact]

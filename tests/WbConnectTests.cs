@@ -114,6 +114,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AnUnreachableServerGivesAMessageAndNoResult()
+        {
+            connect.Authentification(true, "demo@example.com", "demo", "ACME");
+            server.Stop();
+            Assert.Equal(0, UserCloses.Dialogs(() => Upload(0, "", "first"), out var closed));
+            Assert.Single(closed);
+            Assert.False(UserCloses.Dialogs(() => connect.Authentification(true, "demo@example.com", "demo", "ACME"), out closed));
+            Assert.Single(closed);
+        }
+
+        [Fact]
         public void DocumentsOfStatusZeroAreThoseOfStatusThree()
         {
             connect.Authentification(true, "demo@example.com", "demo", "ACME");

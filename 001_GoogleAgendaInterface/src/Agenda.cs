@@ -217,12 +217,12 @@ namespace GoogleAgendaInterface
             if (Desc != null)
                 currentEvent.Description = Desc;
 
-            // Start and End are compared with the empty string, unlike the null checks above, so
-            // "" leaves the time unchanged while null replaces it.
-            if (StartTime != "")
+            // Start and End are left unchanged when null or empty, since an empty time is never
+            // valid.
+            if (!string.IsNullOrEmpty(StartTime))
                 currentEvent.Start = new EventDateTime() { DateTime = StartTime };
 
-            if (EndTime != "")
+            if (!string.IsNullOrEmpty(EndTime))
                 currentEvent.End = new EventDateTime() { DateTime = EndTime };
 
             Event newEvent = service.Events.Update(currentEvent, CalId, currentEvent.Id).Fetch();
@@ -539,12 +539,20 @@ namespace GoogleAgendaInterface
                     Go -= 50;
                     page++;
                 }
+                // A page past the last one listed holds nothing: no event is selected.
+                if (page > 1 && page >= pages.Count)
+                {
+                    ActualEvent = null;
+                    return false;
+                }
                 if (page > 1)
                 {
                     Newserq.PageToken = pages[page];
                 }
                 eventList = Newserq.Fetch();
-                ActualEvent = eventList.Items[Index - 1];
+                // Past the end of the page, e.g. after deleting the last event, no event is
+                // selected; the caller steps back with BeforeEvent.
+                ActualEvent = eventList.Items.ElementAtOrDefault(Index - 1);
                 return false;
             }
             else
@@ -556,9 +564,9 @@ namespace GoogleAgendaInterface
                 Newserq.TimeMin = DateMin;
                 Newserq.TimeMax = DateMax;
                 eventList = Newserq.Fetch();
-                // Taken when Go is 0 or negative; the first item is selected even though Items may
-                // be empty.
-                ActualEvent = eventList.Items[0];
+                // Taken when Go is 0 or negative; the first item is selected, or none when Items
+                // is empty.
+                ActualEvent = eventList.Items.FirstOrDefault();
                 Index = 1;
                 page = 1;
                 return false;

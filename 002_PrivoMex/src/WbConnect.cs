@@ -300,9 +300,9 @@ namespace PrivoMex
             int num2 = 0;
             int num3 = 3;
             string uri = urlWb + "/documents?status=3&limit=10&offset=0";
-            // This throws if GetUserProfile returns null; the exception is not caught in this
-            // method. The value is not used further below.
-            num2 = GetUserProfile().id;
+            // The value is not used further below, so a failed profile lookup (null) does not stop
+            // the upload.
+            num2 = GetUserProfile()?.id ?? 0;
             bool flag;
             if (string.IsNullOrEmpty(cDos))
             {
@@ -312,9 +312,13 @@ namespace PrivoMex
             else
             {
                 flag = false;
-                // This lookup returns null on failure, so reading .data would throw before any
-                // upload starts.
+                // This lookup returns null on failure, after its message box; nothing is uploaded
+                // then.
                 ListFolders folderFromAccountant = GetFolderFromAccountant(cDos);
+                if (folderFromAccountant == null)
+                {
+                    return 0;
+                }
                 if (folderFromAccountant.data.Count > 0)
                 {
                     OneFolder oneFolder = folderFromAccountant.data.ElementAt(0);
@@ -326,6 +330,10 @@ namespace PrivoMex
                     // created here is then found by name on later calls instead of being created
                     // again.
                     OneFolder oneFolder = CreateFolder(cDos, 2);
+                    if (oneFolder == null)
+                    {
+                        return 0;
+                    }
                     num = oneFolder.id;
                 }
             }
@@ -384,13 +392,11 @@ namespace PrivoMex
             httpWebRequest.ContentLength = Encoding.UTF8.GetByteCount(text);
             httpWebRequest.Accept = "application/json";
             httpWebRequest.Headers["Authorization"] = "Bearer " + GetToken();
-            // The body is written before the try block, so a connection failure here propagates to
-            // the caller instead of returning 0.
-            StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
-            streamWriter.Write(text);
-            streamWriter.Close();
             try
             {
+                StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
+                streamWriter.Write(text);
+                streamWriter.Close();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 try
                 {
@@ -417,7 +423,7 @@ namespace PrivoMex
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 WebResponse response = ex.Response;
                 try
@@ -467,7 +473,7 @@ namespace PrivoMex
 
         /// <summary>
         /// Creates a folder at the top level: parent_id 0, position 0. Returns null on failure,
-        /// after showing a message box for failures other than WebException.
+        /// after showing a message box for failures other than an HTTP error response.
         /// </summary>
         private OneFolder CreateFolder(string cname, int type)
         {
@@ -490,11 +496,11 @@ namespace PrivoMex
             httpWebRequest.ContentLength = Encoding.UTF8.GetByteCount(text);
             httpWebRequest.Accept = "application/json";
             httpWebRequest.Headers["Authorization"] = "Bearer " + GetToken();
-            StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
-            streamWriter.Write(text);
-            streamWriter.Close();
             try
             {
+                StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
+                streamWriter.Write(text);
+                streamWriter.Close();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 try
                 {
@@ -515,7 +521,7 @@ namespace PrivoMex
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 WebResponse response = ex.Response;
                 try
@@ -641,50 +647,49 @@ namespace PrivoMex
             httpWebRequest.Method = "POST";
             httpWebRequest.KeepAlive = true;
             httpWebRequest.Headers["Authorization"] = "Bearer " + GetToken();
-            Stream requestStream = httpWebRequest.GetRequestStream();
-            string extension = Path.GetExtension(cPath);
-            string text = "";
-            string s = "\r\n\r\n-----BOUNDARY\r\n";
-            byte[] bytes = Encoding.ASCII.GetBytes(s);
-            requestStream.Write(bytes, 0, bytes.Length);
-            // The comparison is case-sensitive: ".jpg" or ".pdf" in lower case falls through to
-            // "multipart/form-data" as the part's content type.
-            if (extension == ".JPG")
-            {
-                text = "image/jpeg";
-            }
-            else if (extension == ".PDF")
-            {
-                text = "application/pdf";
-            }
-            else
-            {
-                text = "multipart/form-data";
-            }
-            string format = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n";
-            string text2 = string.Format(format, "file[file_0]", Path.GetFileName(cPath), text);
-            // The file bytes below are streamed raw, despite this base64 header.
-            text2 += "Content-Transfer-Encoding: base64\r\n\r\n";
-            byte[] bytes2 = Encoding.UTF8.GetBytes(text2);
-            requestStream.Write(bytes2, 0, bytes2.Length);
-            FileStream fileStream = new FileStream(cPath, FileMode.Open, FileAccess.Read);
-            byte[] array = new byte[4024];
-            int num = 0;
-            int count;
-            while ((count = fileStream.Read(array, 0, array.Length)) != 0)
-            {
-                requestStream.Write(array, 0, count);
-                num += count;
-            }
-            fileStream.Close();
-            // The closing delimiter lacks the trailing "--" that ends a multipart body, so the
-            // server has to accept an unterminated form.
-            string s2 = "\r\n-----BOUNDARY\r\n\r\n";
-            byte[] bytes3 = Encoding.UTF8.GetBytes(s2);
-            requestStream.Write(bytes3, 0, bytes3.Length);
-            requestStream.Close();
             try
             {
+                Stream requestStream = httpWebRequest.GetRequestStream();
+                string extension = Path.GetExtension(cPath).ToUpperInvariant();
+                string text = "";
+                string s = "\r\n\r\n-----BOUNDARY\r\n";
+                byte[] bytes = Encoding.ASCII.GetBytes(s);
+                requestStream.Write(bytes, 0, bytes.Length);
+                // The extension is compared in upper case, so ".jpg" and ".pdf" match too; others
+                // fall through to "multipart/form-data" as the part's content type.
+                if (extension == ".JPG")
+                {
+                    text = "image/jpeg";
+                }
+                else if (extension == ".PDF")
+                {
+                    text = "application/pdf";
+                }
+                else
+                {
+                    text = "multipart/form-data";
+                }
+                string format = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n";
+                string text2 = string.Format(format, "file[file_0]", Path.GetFileName(cPath), text);
+                // The file bytes below are streamed raw.
+                text2 += "Content-Transfer-Encoding: binary\r\n\r\n";
+                byte[] bytes2 = Encoding.UTF8.GetBytes(text2);
+                requestStream.Write(bytes2, 0, bytes2.Length);
+                FileStream fileStream = new FileStream(cPath, FileMode.Open, FileAccess.Read);
+                byte[] array = new byte[4024];
+                int num = 0;
+                int count;
+                while ((count = fileStream.Read(array, 0, array.Length)) != 0)
+                {
+                    requestStream.Write(array, 0, count);
+                    num += count;
+                }
+                fileStream.Close();
+                // The closing delimiter ends with "--", which ends the multipart body.
+                string s2 = "\r\n-----BOUNDARY--\r\n\r\n";
+                byte[] bytes3 = Encoding.UTF8.GetBytes(s2);
+                requestStream.Write(bytes3, 0, bytes3.Length);
+                requestStream.Close();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 try
                 {
@@ -756,12 +761,11 @@ namespace PrivoMex
 
         /// <summary>
         /// Lists folders of type 2, the type CreateFolder uses for accountant folders, filtered by
-        /// name. The name goes into the query string unescaped, so characters like '&amp;' or '#'
-        /// change the query.
+        /// name. The name is URL-escaped, so characters like '&amp;' or '#' stay in it.
         /// </summary>
         public ListFolders GetFolderFromAccountant(string name)
         {
-            string uri = urlWb + "/folders?type=2&name=" + name;
+            string uri = urlWb + "/folders?type=2&name=" + Uri.EscapeDataString(name ?? "");
             try
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
@@ -795,7 +799,7 @@ namespace PrivoMex
 
         /// <summary>
         /// Lists type 0 folders under parentid. An empty name leaves out the name filter. The name
-        /// is not URL-escaped.
+        /// is URL-escaped.
         /// </summary>
         public ListFolders GetFolders(int parentid, string name)
         {
@@ -806,7 +810,7 @@ namespace PrivoMex
             }
             else
             {
-                uri = string.Concat(urlWb, "/folders?type=0&parent_id=", parentid, "&name=", name);
+                uri = string.Concat(urlWb, "/folders?type=0&parent_id=", parentid, "&name=", Uri.EscapeDataString(name));
             }
             try
             {
@@ -854,12 +858,12 @@ namespace PrivoMex
             httpWebRequest.CookieContainer = cookieContainer;
             httpWebRequest.Accept = "application/json";
             httpWebRequest.Headers["Authorization"] = "Bearer " + GetToken();
-            // Opening and closing the request stream sends a zero-length body, which the POST
-            // needs before GetResponse.
-            StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
-            streamWriter.Close();
             try
             {
+                // Opening and closing the request stream sends a zero-length body, which the POST
+                // needs before GetResponse.
+                StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
+                streamWriter.Close();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 try
                 {
@@ -904,11 +908,11 @@ namespace PrivoMex
             httpWebRequest.CookieContainer = cookieContainer;
             httpWebRequest.ContentLength = Encoding.UTF8.GetByteCount(text);
             httpWebRequest.Accept = "application/json";
-            StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
-            streamWriter.Write(text);
-            streamWriter.Close();
             try
             {
+                StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream());
+                streamWriter.Write(text);
+                streamWriter.Close();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 try
                 {
@@ -976,11 +980,11 @@ namespace PrivoMex
         /// <summary>
         /// Looks up a company by identifier and caches the first match in the company field, which
         /// GetUserProfile later reads. On no match the cache keeps its previous value. The
-        /// identifier is not URL-escaped.
+        /// identifier is URL-escaped.
         /// </summary>
         public Societe GetCompany(string cname)
         {
-            string uri = urlWb + "/companies?identifier=" + cname;
+            string uri = urlWb + "/companies?identifier=" + Uri.EscapeDataString(cname ?? "");
             try
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
