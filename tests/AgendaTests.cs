@@ -24,11 +24,11 @@ namespace Tests
         }
 
         /// <summary>
-        /// Creates events E01 to E55, all on one day, and lists them.
+        /// Creates events E01 to E{count}, all on one day, and lists them.
         /// </summary>
-        private string[] CreateFiftyFive()
+        private string[] CreateEvents(int count)
         {
-            string[] ids = Enumerable.Range(1, 55).Select(n => Create(14, "E" + n.ToString("00"))).ToArray();
+            string[] ids = Enumerable.Range(1, count).Select(n => Create(14, "E" + n.ToString("00"))).ToArray();
             agenda.EventList();
             return ids;
         }
@@ -124,11 +124,7 @@ namespace Tests
         public void DeletingTheLastEventAloneOnItsPageLeavesTheStepBackToIt()
         {
             Connect();
-            for (int n = 1; n <= 51; n++)
-            {
-                Create(14, "E" + n.ToString("00"));
-            }
-            agenda.EventList();
+            CreateEvents(51);
             agenda.GoTo(51);
             agenda.DeleteActualEvent();
             Assert.Equal("", agenda.GetSummary());
@@ -154,7 +150,7 @@ namespace Tests
         public void EventsAreSteppedAcrossThePageBoundary()
         {
             Connect();
-            CreateFiftyFive();
+            CreateEvents(55);
             Assert.Equal(55, agenda.NbEvent());
             Assert.True(agenda.GoTo(50));
             Assert.Equal(1, agenda.NextEvent());
@@ -169,7 +165,7 @@ namespace Tests
         public void PagesAndGoToMoveThroughTheList()
         {
             Connect();
-            CreateFiftyFive();
+            CreateEvents(55);
             Assert.False(agenda.BeforePage());
             Assert.True(agenda.NextPage());
             Assert.Equal(2, agenda.nPage());
@@ -188,7 +184,7 @@ namespace Tests
         public void FindIdSearchesEveryEventOfTheFirstPage()
         {
             Connect();
-            string[] ids = CreateFiftyFive();
+            string[] ids = CreateEvents(55);
             Assert.True(agenda.FindId(ids[0]));
             Assert.Equal("E01", agenda.GetSummary());
             Assert.True(agenda.FindId(ids[49]));
