@@ -49,31 +49,31 @@ namespace GoogleAgendaInterface
 
         private bool Connected;
 
-        private IAuthorizationState GetAuthorization(NativeApplicationClient arg)
+        private IAuthorizationState GetAuthorization(NativeApplicationClient client)
         {
             // Accéder à la page de connexion Google 
             IAuthorizationState state = new AuthorizationState(new[] { CalendarService.Scopes.Calendar.GetStringValue() });
             // The out-of-band callback makes the approval page show the code in the browser
             // instead of redirecting, which is why it is read from the page.
             state.Callback = new Uri(NativeApplicationClient.OutOfBandCallbackUrl);
-            var authUri = arg.RequestUserAuthorization(state);
+            var authUri = client.RequestUserAuthorization(state);
 
 
-            Browser Navig = new Browser(Email, Password);
-            Navig.webBrowser1.Navigate(authUri.ToString());
-            Navig.ShowDialog();
+            Browser browser = new Browser(Email, Password);
+            browser.webBrowser1.Navigate(authUri.ToString());
+            browser.ShowDialog();
 
             // Recuperer le code de connexion
             
             string authCode = "";
             // The code is read only when the dialog succeeded and the browser stopped on the
             // approval page, where the code sits in the element with id "code".
-            if (Navig.Success && Navig.webBrowser1.Document.Url.OriginalString.Contains("https://accounts.google.com/o/oauth2/approval"))
+            if (browser.Success && browser.webBrowser1.Document.Url.OriginalString.Contains("https://accounts.google.com/o/oauth2/approval"))
             {
-                HtmlElement cod = Navig.webBrowser1.Document.GetElementById("code");
-                if (cod != null)
+                HtmlElement codeElement = browser.webBrowser1.Document.GetElementById("code");
+                if (codeElement != null)
                 {
-                    authCode = cod.InnerText;
+                    authCode = codeElement.InnerText;
                 }
                 Connected = true;
             }
@@ -82,7 +82,7 @@ namespace GoogleAgendaInterface
                 Connected = false;
             }
             // This runs even when not connected, in which case an empty code is exchanged.
-            return arg.ProcessUserAuthorization(authCode, state);
+            return client.ProcessUserAuthorization(authCode, state);
         }
 
 
@@ -228,9 +228,9 @@ namespace GoogleAgendaInterface
             Event newEvent = service.Events.Update(currentEvent, CalId, currentEvent.Id).Fetch();
             // Absolute position is computed before EventList resets page and Index; e.g. page 3,
             // Index 7 gives 2*50+7 = 107, then GoTo(107) reselects the same slot.
-            int In = (page - 1) * 50 + Index;
+            int position = (page - 1) * 50 + Index;
             EventList();
-            GoTo(In);
+            GoTo(position);
             if (newEvent.Id.IsNotNullOrEmpty())
                 return true;
             return false;
@@ -256,10 +256,10 @@ namespace GoogleAgendaInterface
         {
             // Position must be captured before the delete and the list rebuild, since EventList
             // resets page and Index to 1.
-            int In = (page - 1) * 50 + Index;
+            int position = (page - 1) * 50 + Index;
             service.Events.Delete(CalId, ActualEvent.Id).Fetch();
             EventList();
-            GoTo(In);
+            GoTo(position);
         }
 
 
@@ -277,13 +277,11 @@ namespace GoogleAgendaInterface
         {
             try
             {
-                // Counts pages walked but is never read afterwards.
-                int load = 2;
-                var ActualList = service.Events.List(CalId);
-                ActualList.MaxResults = 50;
-                ActualList.TimeMin = DateMin;
-                ActualList.TimeMax = DateMax;
-                eventList = ActualList.Fetch();
+                var request = service.Events.List(CalId);
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
+                eventList = request.Fetch();
 
                 Index = 1;
                 page = 1;
@@ -298,25 +296,24 @@ namespace GoogleAgendaInterface
                 // and nb becomes 120.
                 while (!string.IsNullOrEmpty(eventList.NextPageToken))
                 {
-                    ActualList = service.Events.List(CalId);
-                    ActualList.MaxResults = 50;
-                    ActualList.TimeMin = DateMin;
-                    ActualList.TimeMax = DateMax;
+                    request = service.Events.List(CalId);
+                    request.MaxResults = 50;
+                    request.TimeMin = DateMin;
+                    request.TimeMax = DateMax;
                     pages.Add(eventList.NextPageToken);
-                    ActualList.PageToken = eventList.NextPageToken;
-                    eventList = ActualList.Fetch();
+                    request.PageToken = eventList.NextPageToken;
+                    eventList = request.Fetch();
                     nb += (short)eventList.Items.Count();
-                    load++;
                 }
 
 
                 // The walk leaves eventList on the last page, so page 1 is fetched again to match
                 // Index = 1 and page = 1.
-                ActualList = service.Events.List(CalId);
-                ActualList.MaxResults = 50;
-                ActualList.TimeMin = DateMin;
-                ActualList.TimeMax = DateMax;
-                eventList = ActualList.Fetch();
+                request = service.Events.List(CalId);
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
+                eventList = request.Fetch();
 
             }
             catch (Exception)
@@ -371,13 +368,13 @@ namespace GoogleAgendaInterface
             // used; this depends on EventList having filled pages beforehand.
             if(!string.IsNullOrEmpty(eventList.NextPageToken))              // read the NextPage if exist
             {
-                var Newserq = service.Events.List(CalId);
-                Newserq.MaxResults = 50;
-                Newserq.TimeMin = DateMin;
-                Newserq.TimeMax = DateMax;
+                var request = service.Events.List(CalId);
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
                 page++;
-                Newserq.PageToken = pages[page];
-                eventList = Newserq.Fetch(); 
+                request.PageToken = pages[page];
+                eventList = request.Fetch(); 
 
                 return true;
             }
@@ -399,13 +396,13 @@ namespace GoogleAgendaInterface
             // empty token.
             if (page > 1)                
             {
-                var Newserq = service.Events.List(CalId); // On se met sur la requete
-                Newserq.MaxResults = 50;
-                Newserq.TimeMin = DateMin;
-                Newserq.TimeMax = DateMax;
+                var request = service.Events.List(CalId); // On se met sur la requete
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
                 page--;
-                Newserq.PageToken = pages[page];        // On ajoute le nextPageToken precedent
-                eventList = Newserq.Fetch();             // On lance la requete
+                request.PageToken = pages[page];        // On ajoute le nextPageToken precedent
+                eventList = request.Fetch();             // On lance la requete
 
                 return true;
             }
@@ -491,10 +488,10 @@ namespace GoogleAgendaInterface
              if (Go <= nb && Go > 0)
             {
 
-                var Newserq = service.Events.List(CalId);
-                Newserq.MaxResults = 50;
-                Newserq.TimeMin = DateMin;
-                Newserq.TimeMax = DateMax;
+                var request = service.Events.List(CalId);
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
 
                 // Converts a 1-based absolute position into page and in-page index: Go = 107 gives
                 // page 3, Index 7.
@@ -508,10 +505,10 @@ namespace GoogleAgendaInterface
 
                 if (page > 1)
                 {
-                    Newserq.PageToken = pages[page];
+                    request.PageToken = pages[page];
                 }
 
-                eventList = Newserq.Fetch(); // Lance la requete
+                eventList = request.Fetch(); // Lance la requete
                 ActualEvent = eventList.Items[Index - 1];
                 return true;
             }
@@ -528,10 +525,10 @@ namespace GoogleAgendaInterface
                     Index -= 50;
                 }
 
-                var Newserq = service.Events.List(CalId);
-                Newserq.MaxResults = 50;
-                Newserq.TimeMin = DateMin;
-                Newserq.TimeMax = DateMax;
+                var request = service.Events.List(CalId);
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
 
                 page = 1;
                 while (Go > 50)
@@ -547,9 +544,9 @@ namespace GoogleAgendaInterface
                 }
                 if (page > 1)
                 {
-                    Newserq.PageToken = pages[page];
+                    request.PageToken = pages[page];
                 }
-                eventList = Newserq.Fetch();
+                eventList = request.Fetch();
                 // Past the end of the page, e.g. after deleting the last event, no event is
                 // selected; the caller steps back with BeforeEvent.
                 ActualEvent = eventList.Items.ElementAtOrDefault(Index - 1);
@@ -559,11 +556,11 @@ namespace GoogleAgendaInterface
             {
 
                 // Sinon on place l'index au premier evenements  
-                var Newserq = service.Events.List(CalId);
-                Newserq.MaxResults = 50;
-                Newserq.TimeMin = DateMin;
-                Newserq.TimeMax = DateMax;
-                eventList = Newserq.Fetch();
+                var request = service.Events.List(CalId);
+                request.MaxResults = 50;
+                request.TimeMin = DateMin;
+                request.TimeMax = DateMax;
+                eventList = request.Fetch();
                 // Taken when Go is 0 or negative; the first item is selected, or none when Items
                 // is empty.
                 ActualEvent = eventList.Items.FirstOrDefault();
@@ -583,14 +580,14 @@ namespace GoogleAgendaInterface
          */
         public bool FindId(String TheId)
         {
-            var Newserq = service.Events.List(CalId);
-            Newserq.MaxResults = 50;
-            Newserq.TimeMin = DateMin;
-            Newserq.TimeMax = DateMax;
+            var request = service.Events.List(CalId);
+            request.MaxResults = 50;
+            request.TimeMin = DateMin;
+            request.TimeMax = DateMax;
 
             page = 1;
             Index = 1;
-            eventList = Newserq.Fetch();
+            eventList = request.Fetch();
             // nb is reset from the page just fetched, not from the full list total that EventList
             // computes.
             nb = (short)eventList.Items.Count();
@@ -612,8 +609,8 @@ namespace GoogleAgendaInterface
         
         public void Browser()
         {
-            Interface ccc =  new Interface();
-            ccc.ShowDialog();
+            Interface window =  new Interface();
+            window.ShowDialog();
         }
 
 
