@@ -77,9 +77,9 @@ namespace PrivoMex
             // CompanyId is stored even if CompanyAuth then fails, so GetCompanyId can be non-zero
             // while IsCompanySelected is false.
             SetCompanyId(companyId);
-            bool flag = CompanyAuth(companyId);
-            SetisCompanySelected(flag);
-            return flag;
+            bool selected = CompanyAuth(companyId);
+            SetisCompanySelected(selected);
+            return selected;
         }
 
         public string GetToken()
@@ -183,7 +183,7 @@ namespace PrivoMex
         /// </summary>
         public int UploadDocuments(string cPath, int idDoc, string cDos, string nom, string invoiceDate, string dueDate, int montant, string notes, string keywords)
         {
-            int num = 0;
+            int documentId = 0;
             if (GetCompanyId() != 0)
             {
                 ListFiles listFiles = UploadFiles(cPath);
@@ -191,13 +191,13 @@ namespace PrivoMex
                 {
                     foreach (OneFile item in listFiles.data)
                     {
-                        // Each pass overwrites num, so earlier ids are lost when the server
+                        // Each pass overwrites documentId, so earlier ids are lost when the server
                         // returns more than one file.
-                        num = UploadDocument(cPath, item.file_uuid, idDoc, cDos, nom, invoiceDate, dueDate, montant, notes, keywords);
+                        documentId = UploadDocument(cPath, item.file_uuid, idDoc, cDos, nom, invoiceDate, dueDate, montant, notes, keywords);
                     }
                 }
             }
-            return num;
+            return documentId;
         }
 
         /// <summary>
@@ -296,22 +296,22 @@ namespace PrivoMex
         /// </summary>
         private int UploadDocument(string cPath, string idFile, int idDoc, string cDos, string nom, string invoiceDate, string dueDate, int montant, string notes, string keywords)
         {
-            int num = 0;
-            int num2 = 0;
-            int num3 = 3;
+            int folderId = 0;
+            int userId = 0;
+            int status = 3;
             string uri = urlWb + "/documents?status=3&limit=10&offset=0";
             // The value is not used further below, so a failed profile lookup (null) does not stop
             // the upload.
-            num2 = GetUserProfile()?.id ?? 0;
-            bool flag;
+            userId = GetUserProfile()?.id ?? 0;
+            bool withoutFolder;
             if (string.IsNullOrEmpty(cDos))
             {
-                flag = true;
-                num3 = 0;
+                withoutFolder = true;
+                status = 0;
             }
             else
             {
-                flag = false;
+                withoutFolder = false;
                 // This lookup returns null on failure, after its message box; nothing is uploaded
                 // then.
                 ListFolders folderFromAccountant = GetFolderFromAccountant(cDos);
@@ -322,7 +322,7 @@ namespace PrivoMex
                 if (folderFromAccountant.data.Count > 0)
                 {
                     OneFolder oneFolder = folderFromAccountant.data.ElementAt(0);
-                    num = oneFolder.id;
+                    folderId = oneFolder.id;
                 }
                 else
                 {
@@ -334,14 +334,14 @@ namespace PrivoMex
                     {
                         return 0;
                     }
-                    num = oneFolder.id;
+                    folderId = oneFolder.id;
                 }
             }
             Document document = new Document();
             document.file_uuid = idFile;
             document.name = Path.GetFileName(cPath);
-            document.status = num3;
-            if (flag)
+            document.status = status;
+            if (withoutFolder)
             {
                 Invoice invoice = new Invoice();
                 invoice.date = invoiceDate;
@@ -353,13 +353,12 @@ namespace PrivoMex
             }
             else
             {
-                document.folder_id = num;
+                document.folder_id = folderId;
             }
             document.notes = notes;
             // keywords must not be null. "a,b" becomes ["a","b"], and an empty string becomes one
             // empty keyword.
-            string[] array = keywords.Split(',');
-            document.keywords = array;
+            document.keywords = keywords.Split(',');
             // JavaScriptSerializer writes every public field, including id 0 and folder_id 0 when
             // they are unset.
             JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
@@ -374,7 +373,7 @@ namespace PrivoMex
             }
             else
             {
-                uri = urlWb + "/documents?status=" + num3 + "&limit=10&offset=0";
+                uri = urlWb + "/documents?status=" + status + "&limit=10&offset=0";
             }
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             if (exists)
@@ -579,29 +578,29 @@ namespace PrivoMex
             string requestUriString = urlWb + "/files";
             // Example: Ticks 0x8D9 gives the boundary "---------------------------8d9". Each part
             // separator then adds "--" before it.
-            string text = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-            byte[] array = Encoding.ASCII.GetBytes("\r\n--" + text + "\r\n");
+            string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
+            byte[] boundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUriString);
-            httpWebRequest.ContentType = "multipart/form-data; boundary=" + text;
+            httpWebRequest.ContentType = "multipart/form-data; boundary=" + boundary;
             httpWebRequest.Method = "POST";
             httpWebRequest.KeepAlive = true;
             httpWebRequest.Headers["Authorization"] = "Bearer " + GetToken();
             Stream requestStream = httpWebRequest.GetRequestStream();
-            requestStream.Write(array, 0, array.Length);
+            requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
             string format = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
-            string s = string.Format(format, paramName, file, contentType);
-            byte[] bytes = Encoding.UTF8.GetBytes(s);
-            requestStream.Write(bytes, 0, bytes.Length);
+            string header = string.Format(format, paramName, file, contentType);
+            byte[] headerBytes = Encoding.UTF8.GetBytes(header);
+            requestStream.Write(headerBytes, 0, headerBytes.Length);
             FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
-            byte[] array2 = new byte[4096];
+            byte[] buffer = new byte[4096];
             int count;
-            while ((count = fileStream.Read(array2, 0, array2.Length)) != 0)
+            while ((count = fileStream.Read(buffer, 0, buffer.Length)) != 0)
             {
-                requestStream.Write(array2, 0, count);
+                requestStream.Write(buffer, 0, count);
             }
             fileStream.Close();
-            byte[] bytes2 = Encoding.ASCII.GetBytes("\r\n--" + text + "--\r\n");
-            requestStream.Write(bytes2, 0, bytes2.Length);
+            byte[] trailerBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+            requestStream.Write(trailerBytes, 0, trailerBytes.Length);
             requestStream.Close();
             try
             {
@@ -651,44 +650,42 @@ namespace PrivoMex
             {
                 Stream requestStream = httpWebRequest.GetRequestStream();
                 string extension = Path.GetExtension(cPath).ToUpperInvariant();
-                string text = "";
-                string s = "\r\n\r\n-----BOUNDARY\r\n";
-                byte[] bytes = Encoding.ASCII.GetBytes(s);
-                requestStream.Write(bytes, 0, bytes.Length);
+                string contentType = "";
+                string openingDelimiter = "\r\n\r\n-----BOUNDARY\r\n";
+                byte[] openingBytes = Encoding.ASCII.GetBytes(openingDelimiter);
+                requestStream.Write(openingBytes, 0, openingBytes.Length);
                 // The extension is compared in upper case, so ".jpg" and ".pdf" match too; others
                 // fall through to "multipart/form-data" as the part's content type.
                 if (extension == ".JPG")
                 {
-                    text = "image/jpeg";
+                    contentType = "image/jpeg";
                 }
                 else if (extension == ".PDF")
                 {
-                    text = "application/pdf";
+                    contentType = "application/pdf";
                 }
                 else
                 {
-                    text = "multipart/form-data";
+                    contentType = "multipart/form-data";
                 }
                 string format = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n";
-                string text2 = string.Format(format, "file[file_0]", Path.GetFileName(cPath), text);
+                string header = string.Format(format, "file[file_0]", Path.GetFileName(cPath), contentType);
                 // The file bytes below are streamed raw.
-                text2 += "Content-Transfer-Encoding: binary\r\n\r\n";
-                byte[] bytes2 = Encoding.UTF8.GetBytes(text2);
-                requestStream.Write(bytes2, 0, bytes2.Length);
+                header += "Content-Transfer-Encoding: binary\r\n\r\n";
+                byte[] headerBytes = Encoding.UTF8.GetBytes(header);
+                requestStream.Write(headerBytes, 0, headerBytes.Length);
                 FileStream fileStream = new FileStream(cPath, FileMode.Open, FileAccess.Read);
-                byte[] array = new byte[4024];
-                int num = 0;
+                byte[] buffer = new byte[4024];
                 int count;
-                while ((count = fileStream.Read(array, 0, array.Length)) != 0)
+                while ((count = fileStream.Read(buffer, 0, buffer.Length)) != 0)
                 {
-                    requestStream.Write(array, 0, count);
-                    num += count;
+                    requestStream.Write(buffer, 0, count);
                 }
                 fileStream.Close();
                 // The closing delimiter ends with "--", which ends the multipart body.
-                string s2 = "\r\n-----BOUNDARY--\r\n\r\n";
-                byte[] bytes3 = Encoding.UTF8.GetBytes(s2);
-                requestStream.Write(bytes3, 0, bytes3.Length);
+                string closingDelimiter = "\r\n-----BOUNDARY--\r\n\r\n";
+                byte[] closingBytes = Encoding.UTF8.GetBytes(closingDelimiter);
+                requestStream.Write(closingBytes, 0, closingBytes.Length);
                 requestStream.Close();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 try
